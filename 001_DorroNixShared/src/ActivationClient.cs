@@ -1,9 +1,10 @@
 /*
- * Sends JSON POST requests to an online activation service to activate, deactivate or list
- * licenses, lowercasing the email first, and maps the replies into the public records. The three
+ * Sends JSON POST requests to an online activation service to activate, check, deactivate or list
+ * licenses, lowercasing the email first, and maps the replies into the public records. The four
  * calls share one static HttpClient and one camelCase JSON options object. Network failures and
- * timeouts come back as failure values, not exceptions: an ActivationResult with a message, false,
- * or an empty array. Dates arrive as text and are parsed with DateTime.TryParse, and any that fail
+ * timeouts come back as failure values, not exceptions: an ActivationResult with a message, null,
+ * false, or an empty array. The environment variable DORRONIX_ACTIVATION_URL, when set, replaces
+ * the built-in server address. Dates arrive as text and are parsed with DateTime.TryParse, and any that fail
  * to parse become DateTime.MinValue.
  */
 using System.Net.Http.Json;
@@ -18,7 +19,8 @@ public record ActivationResult(bool Success, string? Token, string? ErrorMessage
 
 public static class ActivationClient
 {
-    private const string BaseUrl = "https://activation.example/api";
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("DORRONIX_ACTIVATION_URL") ?? "https://activation.example/api";
     /// <summary>
     /// A request that exceeds the 30-second timeout throws TaskCanceledException, which the callers
     /// below treat as an unreachable server.
@@ -50,6 +52,7 @@ public static class ActivationClient
         public string ActivatedAt {get;init;}="";
     }
 
+    private class CheckDto { public bool? Valid {get;init;} }
     private class DeactivateDto { public bool Success {get;init;} }
     private class LicensesDto { public LicenseItemDto[]? Licenses {get;init;} }
     private class LicenseItemDto
@@ -94,6 +97,28 @@ public static class ActivationClient
         catch (JsonException)
         {
             return new ActivationResult(false, null, "Unexpected server response.");
+        }
+    }
+
+    /// <summary>
+    /// True when the server accepts the license, false when it rejects it, and null when no usable
+    /// answer arrives: no connection, a timeout, an error status, or a body without "valid".
+    /// </summary>
+    public static async Task<bool?> CheckAsync(string email, string licenseKey, string deviceFingerprint, CancellationToken ct = default)
+    {
+        try
+        {
+            var response = await _http.PostAsJsonAsync($"{BaseUrl}/check",
+                new { email = email.ToLowerInvariant(), licenseKey, deviceFingerprint }, ct);
+
+            if (!response.IsSuccessStatusCode) return null;
+
+            var dto = await response.Content.ReadFromJsonAsync<CheckDto>(_json, ct);
+            return dto?.Valid;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            return null;
         }
     }
 
