@@ -36,4 +36,52 @@ public sealed class ServiceTests : IDisposable
             Assert.Equal("V1:UNLICENSED", Support.Query());
         });
     }
+
+    // The first server check comes 30 s after the Service starts.
+    private static void AfterFirstCheck(string serverUrl, Action<StoredState?> test)
+    {
+        var before = DateTime.UtcNow;
+        WithService(serverUrl, () =>
+        {
+            Support.WaitUntil(() => Support.Query() == "V1:LICENSED", 10);
+            Thread.Sleep(TimeSpan.FromSeconds(33) - (DateTime.UtcNow - before));
+            test(TokenStore.LoadOrNull());
+        });
+    }
+
+    [Fact]
+    public void A_refusal_starts_the_grace_clock_and_the_licence_stays_within_it()
+    {
+        Support.Server.Reply = (200, """{"valid":false}""");
+        Support.Seed(LicenseStatus.Licensed, null);
+        AfterFirstCheck(Support.Server.Url, stored =>
+        {
+            Assert.NotNull(stored!.GraceStarted);
+            Assert.Equal("V1:LICENSED", Support.Query());
+        });
+    }
+
+    [Fact]
+    public void Without_a_server_the_check_changes_nothing()
+    {
+        Support.Seed(LicenseStatus.Licensed, null);
+        AfterFirstCheck(Support.ClosedUrl(), stored =>
+        {
+            Assert.Null(stored!.GraceStarted);
+            Assert.Equal("V1:LICENSED", Support.Query());
+        });
+    }
+
+    [Fact]
+    public void A_refusal_after_the_grace_ran_out_deletes_the_licence()
+    {
+        Support.Server.Reply = (200, """{"valid":false}""");
+        // Still within grace when loaded; past it when the first check comes.
+        Support.Seed(LicenseStatus.Licensed, DateTime.UtcNow.AddDays(-7).AddSeconds(20));
+        AfterFirstCheck(Support.Server.Url, stored =>
+        {
+            Assert.Null(stored);
+            Assert.Equal("V1:UNLICENSED", Support.Query());
+        });
+    }
 }
