@@ -32,6 +32,13 @@ public sealed class ActivatorTests : IDisposable
     }
 
     [Fact]
+    public void Without_a_server_the_link_reports_it_unreachable()
+    {
+        var (_, output) = Support.Run("DorroNix.Activator", Support.ClosedUrl(), Link);
+        Assert.Contains("Could not reach the activation server.", output);
+    }
+
+    [Fact]
     public void A_link_without_a_key_calls_no_server()
     {
         Support.Server.Paths.Clear();

@@ -97,14 +97,14 @@ public static class Support
 }
 
 /// <summary>
-/// A test-local HTTP listener on loopback that answers every request with the reply a test sets;
-/// with no reply set it drops the connection. It records the paths it was asked.
+/// A test-local HTTP listener on loopback that answers every request with the reply a test sets,
+/// and records the paths it was asked.
 /// </summary>
 public sealed class FakeServer
 {
     private readonly HttpListener _listener = new();
     public string Url { get; }
-    public (int Status, string Body)? Reply { get; set; }
+    public (int Status, string Body) Reply { get; set; } = (404, "");
     public List<string> Paths { get; } = [];
 
     public FakeServer()
@@ -118,7 +118,7 @@ public sealed class FakeServer
             {
                 var context = await _listener.GetContextAsync();
                 lock (Paths) Paths.Add(context.Request.Url!.AbsolutePath);
-                if (Reply is not { } reply) { context.Response.Abort(); continue; }
+                var reply = Reply;
                 context.Response.StatusCode = reply.Status;
                 await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(reply.Body));
                 context.Response.Close();
