@@ -4,7 +4,7 @@
  */
 namespace System.Security.Principal;
 
-internal sealed class WindowsIdentity
+internal sealed class WindowsIdentity : IDisposable
 {
     private WindowsIdentity(bool isSystem) => IsSystem = isSystem;
 
@@ -12,4 +12,6 @@ internal sealed class WindowsIdentity
 
     public static WindowsIdentity GetCurrent() =>
         new(Environment.UserName.Equals("SYSTEM", StringComparison.OrdinalIgnoreCase));
+
+    public void Dispose() { }
 }

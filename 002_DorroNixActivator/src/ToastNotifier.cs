@@ -65,7 +65,8 @@ public static class ToastNotifier
     // SYSTEM process can't write to HKCU — skip toast silently in that case.
     private static bool TryEnsureAumidRegistered()
     {
-        if (WindowsIdentity.GetCurrent().IsSystem) return false;
+        using var identity = WindowsIdentity.GetCurrent();
+        if (identity.IsSystem) return false;
 
         try
         {

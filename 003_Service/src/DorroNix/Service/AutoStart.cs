@@ -138,8 +138,8 @@ public static class AutoStart
         var psi = new ProcessStartInfo("sc.exe") { UseShellExecute = false, CreateNoWindow = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start sc.exe");
-        // Waits at most 10 seconds before reading ExitCode.
-        p.WaitForExit(10000);
+        // Waits until sc.exe exits, as ExitCode throws while the process still runs.
+        p.WaitForExit();
         return p.ExitCode;
     }
 
