@@ -53,11 +53,11 @@ public class Worker : BackgroundService
 
         // The directory is created first because FileSystemWatcher throws if the directory to
         // watch does not exist.
-        var dir = Path.GetDirectoryName(TokenStore.FilePath)!;
-        Directory.CreateDirectory(dir);
+        var licenseDir = Path.GetDirectoryName(TokenStore.FilePath)!;
+        Directory.CreateDirectory(licenseDir);
 
         // Scope the watcher to license.dat
-        var watcher = new FileSystemWatcher(dir, Path.GetFileName(TokenStore.FilePath))
+        var watcher = new FileSystemWatcher(licenseDir, Path.GetFileName(TokenStore.FilePath))
         {
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
             EnableRaisingEvents = true
